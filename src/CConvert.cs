@@ -18,6 +18,10 @@ public sealed class ConvertResult
     public readonly List<string> Errors = new();
     public readonly List<string> Warnings = new();
 }
+/// <summary>
+/// The output form that CfgConvertService.Render writes.
+/// </summary>
+public enum OutputMode { Bin, Txt, Xml }
 public static class CfgConvertService
 {
     /// <summary>
@@ -79,6 +83,11 @@ public static class CfgConvertService
         }
     }
 }
+/// <summary>
+/// What a CfgNode stands for: a class with a body, a class declaration (`class X;`), a delete, an
+/// array or a single value.
+/// </summary>
+public enum CfgKind { Class, Decl, Delete, Array, Value }
 /// <summary>
 /// Kind decides what the node is. For values, VType decides which field holds the data: 1 uses
 /// FloatBits, 2 uses IntValue, 6 uses LongValue, and any other type uses Text, as the factories and

@@ -4,7 +4,9 @@
  * strings and numbers. RapReader.Read checks the 16-byte header, then Parser reads the root entry
  * list at offset 16 and queues each class body offset, parsing bodies from the queue one at a time
  * so nested classes never deepen the call stack. Problems go into RapDocument.Errors; an exception
- * or more than 30 errors stops parsing, marks Fatal and drops the tree.
+ * or more than 30 errors stops parsing, marks Fatal and drops the tree. RapWriter.Write is the
+ * inverse: it writes the root list at offset 16, then every class body in the order the reader's
+ * queue takes them, patching each class entry's body offset once the body is placed.
  */
 using System;
 using System.Collections.Generic;
@@ -490,5 +492,120 @@ public static class RapReader
                     return null;
             }
         }
+    }
+}
+
+public static class RapWriter
+{
+    /// <summary>
+    /// Writes the 16-byte header (00 'r' 'a' 'P', version 0, 8, end marker), the root list, the
+    /// class bodies breadth first and a final empty u32 section, whose offset is the end marker.
+    /// </summary>
+    public static byte[] Write(CfgNode root)
+    {
+        var w = new List<byte>(new byte[16]);
+        var queue = new Queue<(CfgNode cls, int patchAt)>();
+        var patches = new List<(int at, int value)>();
+        WriteList(w, root, queue);
+        while (queue.Count > 0)
+        {
+            var (cls, patchAt) = queue.Dequeue();
+            patches.Add((patchAt, w.Count));
+            WriteList(w, cls, queue);
+        }
+        AddU32(w, 0);
+        var d = w.ToArray();
+        d[1] = (byte)'r'; d[2] = (byte)'a'; d[3] = (byte)'P';
+        Latin1.WriteU32(d, 8, 8);
+        Latin1.WriteU32(d, 12, (uint)(d.Length - 4));
+        foreach (var (at, value) in patches) Latin1.WriteU32(d, at, (uint)value);
+        return d;
+    }
+
+    /// <summary>
+    /// Parent name, varint entry count, the entries, then a u32 holding the offset just past it. A
+    /// class entry leaves a zero body offset and queues the class, so Write can patch it later.
+    /// </summary>
+    static void WriteList(List<byte> w, CfgNode cls, Queue<(CfgNode, int)> queue)
+    {
+        AddCString(w, cls.ParentName);
+        AddVarint(w, (ulong)cls.Children.Count);
+        foreach (var c in cls.Children)
+        {
+            switch (c.Kind)
+            {
+                case CfgKind.Class:
+                    w.Add(0);
+                    AddCString(w, c.Name);
+                    queue.Enqueue((c, w.Count));
+                    AddU32(w, 0);
+                    break;
+                case CfgKind.Decl:
+                    w.Add(3);
+                    AddCString(w, c.Name);
+                    break;
+                case CfgKind.Delete:
+                    w.Add(4);
+                    AddCString(w, c.Name);
+                    break;
+                case CfgKind.Array:
+                    w.Add(2);
+                    AddCString(w, c.Name);
+                    AddElements(w, c);
+                    break;
+                default:
+                    byte vtype = c.VType is 1 or 2 or 6 ? c.VType : (byte)0;
+                    w.Add(1);
+                    w.Add(vtype);
+                    AddCString(w, c.Name);
+                    if (vtype == 0) AddCString(w, c.Text);
+                    else if (vtype == 1) AddU32(w, c.FloatBits);
+                    else if (vtype == 2) AddU32(w, (uint)c.IntValue);
+                    else { AddU32(w, (uint)c.LongValue); AddU32(w, (uint)(c.LongValue >> 32)); }
+                    break;
+            }
+        }
+        AddU32(w, (uint)(w.Count + 4));
+    }
+
+    /// <summary>
+    /// Varint count, then each element as type 0 string, 1 float bits, 2 int or 3 nested array.
+    /// </summary>
+    static void AddElements(List<byte> w, CfgNode arr)
+    {
+        AddVarint(w, (ulong)arr.Children.Count);
+        foreach (var el in arr.Children)
+        {
+            if (el.Kind == CfgKind.Array) { w.Add(3); AddElements(w, el); }
+            else if (el.VType == 1) { w.Add(1); AddU32(w, el.FloatBits); }
+            else if (el.VType == 2) { w.Add(2); AddU32(w, (uint)el.IntValue); }
+            else { w.Add(0); AddCString(w, el.Text); }
+        }
+    }
+
+    static void AddCString(List<byte> w, string s)
+    {
+        w.AddRange(Latin1.GetBytes(s));
+        w.Add(0);
+    }
+
+    static void AddU32(List<byte> w, uint v)
+    {
+        var b = new byte[4];
+        Latin1.WriteU32(b, 0, v);
+        w.AddRange(b);
+    }
+
+    /// <summary>
+    /// Seven bits a byte, low group first, with the high bit set on every byte but the last.
+    /// </summary>
+    static void AddVarint(List<byte> w, ulong v)
+    {
+        while (v >= 0x80)
+        {
+            w.Add((byte)(v | 0x80));
+            v >>= 7;
+        }
+        w.Add((byte)v);
     }
 }
