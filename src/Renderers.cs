@@ -40,13 +40,8 @@ public static class TxtRenderer
                 case CfgKind.Delete:
                     sb.Append("delete ").Append(c.Name).Append(";\n");
                     break;
-                case CfgKind.Array:
-                    sb.Append(c.Name).Append("[] = ");
-                    AppendValue(sb, c, formatFloat);
-                    sb.Append(";\n");
-                    break;
                 default:
-                    sb.Append(c.Name).Append(" = ");
+                    sb.Append(c.Name).Append(c.Kind == CfgKind.Array ? "[] = " : " = ");
                     AppendValue(sb, c, formatFloat);
                     sb.Append(";\n");
                     break;
