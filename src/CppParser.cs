@@ -443,8 +443,9 @@ public sealed class CppParser
         if (!decl)
         {
             // For a duplicate the body goes into a detached node, so the input is still consumed
-            // and its syntax checked, but its contents are not kept.
-            var classNode = target ?? new CfgNode(CfgKind.Class, name);
+            // and its syntax checked, but its contents are not kept. Its Parent is set so bases in
+            // outer scopes still resolve inside it.
+            var classNode = target ?? new CfgNode(CfgKind.Class, name) { Parent = parent };
             classNode.ParentName = parentName;
             classNode.BaseClass = baseClass;
             ParseList(classNode, depth + 1);

@@ -213,9 +213,10 @@ public sealed class CppPreprocessor
         // check unterminated conds within this file
         if (conds.Count != condBase)
         {
-            // One error covers any number of frames this file left open.
+            // One error covers any number of frames this file left open, or closed for its
+            // includer with an #endif; the latter leaves fewer frames, with nothing to drop.
             Errors.Add("unterminated conditional directive");
-            conds.RemoveRange(condBase, conds.Count - condBase); // don't leak into caller
+            if (conds.Count > condBase) conds.RemoveRange(condBase, conds.Count - condBase); // don't leak into caller
         }
         // Restored even after errors, so __FILE__ in the including file names that file again.
         fileName = saveFile;
@@ -444,8 +445,10 @@ public sealed class CppPreprocessor
         {
             Errors.Add("cannot open include file '" + path + "': " + ex.Message); return;
         }
-        // inc is non-null here because every failure path above returns first.
-        ProcessInto(inc!, full, output);
+        // inc is non-null here because every failure path above returns first. An included file
+        // drops its UTF-8 BOM like the top-level one, so a directive on its first line is seen.
+        if (inc!.Length >= 3 && inc[0] == 0xEF && inc[1] == 0xBB && inc[2] == 0xBF) inc = inc[3..];
+        ProcessInto(inc, full, output);
     }
 
     /// <summary>

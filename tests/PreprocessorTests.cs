@@ -56,7 +56,7 @@ public class PreprocessorTests
     {
         string dir = Support.NewFolder();
         Directory.CreateDirectory(Path.Combine(dir, "sub"));
-        File.WriteAllText(Path.Combine(dir, "sub", "inc.hpp"), "#define SPEED 12\nclass Base {};\n");
+        File.WriteAllText(Path.Combine(dir, "sub", "inc.hpp"), "\uFEFF#define SPEED 12\nclass Base {};\n");
         string input = Path.Combine(dir, "main.cpp");
 
         var r = Support.Load("#include \"sub/inc.hpp\"\nclass Car: Base { speed = SPEED; };\n", input);
