@@ -114,13 +114,6 @@ public sealed class CppPreprocessor
         expansionBudgetExceeded = false;
         expansionDepthExceeded = false;
 
-        // drop UTF-8 BOM
-        if (data.Length >= 3 && data[0] == 0xEF && data[1] == 0xBB && data[2] == 0xBF)
-        {
-            byte[] nd = new byte[data.Length - 3];
-            Buffer.BlockCopy(data, 3, nd, 0, nd.Length);
-            data = nd;
-        }
         // Included files append into this same list, so the initial size is only a starting
         // capacity.
         var output = new List<byte>(data.Length + 64);
@@ -152,6 +145,15 @@ public sealed class CppPreprocessor
         string saveFile = fileName; fileName = sourcePath;
         // record the conds depth to detect an unbalanced file
         int condBase = conds.Count;
+
+        // Drop a UTF-8 BOM here, so the top-level file and each included one see a directive on
+        // their first line.
+        if (data.Length >= 3 && data[0] == 0xEF && data[1] == 0xBB && data[2] == 0xBF)
+        {
+            byte[] nd = new byte[data.Length - 3];
+            Buffer.BlockCopy(data, 3, nd, 0, nd.Length);
+            data = nd;
+        }
 
         // Lines are split on '\n' only. Empty input runs the loop once with an empty line and
         // emits nothing.
@@ -445,10 +447,8 @@ public sealed class CppPreprocessor
         {
             Errors.Add("cannot open include file '" + path + "': " + ex.Message); return;
         }
-        // inc is non-null here because every failure path above returns first. An included file
-        // drops its UTF-8 BOM like the top-level one, so a directive on its first line is seen.
-        if (inc!.Length >= 3 && inc[0] == 0xEF && inc[1] == 0xBB && inc[2] == 0xBF) inc = inc[3..];
-        ProcessInto(inc, full, output);
+        // inc is non-null here because every failure path above returns first.
+        ProcessInto(inc!, full, output);
     }
 
     /// <summary>
