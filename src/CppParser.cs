@@ -485,7 +485,7 @@ public sealed class CppParser
         if (i >= n || d[i] != '=') { Err("expected = after " + name); throw new ParseError("expected ="); }
         i++;
 
-        CfgNode node = isArray ? ParseArray(name!, depth) : ParseScalar(name!);
+        CfgNode node = isArray ? ParseArray(name, depth) : ParseScalar(name);
         // The value is parsed before the duplicate check, so the input is consumed either way; the
         // first definition is kept.
         bool exists = false;
@@ -952,7 +952,7 @@ public sealed class CppParser
             // In IEEE single precision 0x7F800000 and 0xFF800000 are +inf and −inf; the patterns
             // with an all-ones exponent and a full mantissa are NaNs, signed by a leading minus.
             if (text.ToLowerInvariant().IndexOf("nan", StringComparison.Ordinal) >= 0)
-                return CfgNode.NewFloat("", neg ? 0xFFFFFFFFu : 0x7FFFFFFFu);
+                return CfgNode.NewFloat("", neg ? CFloat.NaNSentinelNegative : CFloat.NaNSentinelPositive);
             return CfgNode.NewFloat("", neg ? 0xFF800000u : 0x7F800000u);
         }
         // Reached only by hex text with a '.', a 'p' exponent or a sign, since plain `0x...`
