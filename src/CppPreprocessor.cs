@@ -105,7 +105,7 @@ public sealed class CppPreprocessor
     /// Strips a UTF-8 BOM, preprocesses the bytes and returns the output, or null if Errors is
     /// non-empty, including errors left from an earlier call on this instance.
     /// </summary>
-    public byte[] Process(byte[] data, string sourcePath)
+    public byte[]? Process(byte[] data, string sourcePath)
     {
         // Each top-level Process call gets a fresh expansion budget so one
         // project file can expand a lot without tripping a previous run.
@@ -121,7 +121,7 @@ public sealed class CppPreprocessor
         // On preprocessor errors report failure (matching CfgConvertC, which exits
         // non-zero) so the caller does not write a partially preprocessed file.
         if (Errors.Count != 0)
-            return null!;
+            return null;
         return output.ToArray();
     }
 
@@ -428,7 +428,7 @@ public sealed class CppPreprocessor
         if (!IsUnderBaseDirectory(baseDir, full))
         { Errors.Add("#include escapes the base directory '" + path + "'"); return; }
 
-        byte[]? inc = null;
+        byte[] inc;
         try
         {
             // Refuse a missing file, and apply a hard size cap so a stray huge
@@ -447,8 +447,7 @@ public sealed class CppPreprocessor
         {
             Errors.Add("cannot open include file '" + path + "': " + ex.Message); return;
         }
-        // inc is non-null here because every failure path above returns first.
-        ProcessInto(inc!, full, output);
+        ProcessInto(inc, full, output);
     }
 
     /// <summary>
@@ -612,16 +611,14 @@ public sealed class CppPreprocessor
                 return true;
             }
             // function-like: next non-space must be '('
-            int save = i;
             // Blanks between the name and '(' are allowed at the call site, unlike in the #define.
             int j = i; while (j < text.Length && (text[j] == ' ' || text[j] == '\t')) j++;
-            if (j >= text.Length || text[j] != '(') { i = save; return false; }
+            if (j >= text.Length || text[j] != '(') return false;
             j++;
             var args = new List<string>();
             var cur = new StringBuilder();
-            // Paren nesting within the arguments; this local hides the include-depth field of the
-            // same name.
-            int depth = 0;
+            // Paren nesting within the arguments.
+            int parenDepth = 0;
             // Parens inside string literals are text, not nesting.
             bool inString = false;
             while (j < text.Length)
@@ -640,18 +637,18 @@ public sealed class CppPreprocessor
                     continue;
                 }
                 if (c == '"') { inString = true; cur.Append(c); j++; continue; }
-                if (c == '(') { depth++; cur.Append(c); j++; continue; }
+                if (c == '(') { parenDepth++; cur.Append(c); j++; continue; }
                 if (c == ')')
                 {
                     // The ')' matching the call's '(' ends the arguments; if none is found, the
                     // scan runs to the end of the text and everything after '(' becomes arguments.
-                    if (depth == 0) { j++; break; }
-                    depth--; cur.Append(c); j++;
+                    if (parenDepth == 0) { j++; break; }
+                    parenDepth--; cur.Append(c); j++;
                     continue;
                 }
                 // Only top-level commas split, so F(g(1,2),3) gives the two arguments 'g(1,2)' and
                 // '3'.
-                if (c == ',' && depth == 0)
+                if (c == ',' && parenDepth == 0)
                 {
                     args.Add(cur.ToString().Trim());
                     cur.Clear();
