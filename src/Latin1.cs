@@ -298,19 +298,17 @@ public static class RapReader
         /// </summary>
         void ParseBody(int off, CfgNode cls)
         {
-            string parent = ReadCString(ref off);
-            cls.ParentName = parent;
+            cls.ParentName = ReadCString(ref off);
             ParseListAfterParent(off, cls);
         }
 
         /// <summary>
         /// Same steps as ParseBody, used for the root list.
         /// </summary>
-        void ParseList(int off, CfgNode parent)
+        void ParseList(int off, CfgNode cls)
         {
-            string parent2 = ReadCString(ref off);
-            parent.ParentName = parent2;
-            ParseListAfterParent(off, parent);
+            cls.ParentName = ReadCString(ref off);
+            ParseListAfterParent(off, cls);
         }
 
         /// <summary>
@@ -440,9 +438,8 @@ public static class RapReader
             }
             // Each list ends with a u32 kept on the node, and endOfLists tracks the furthest such
             // end for the size check in Parse.
-            uint trail = ReadU32(off);
+            parent.Trail = ReadU32(off);
             off += 4;
-            parent.Trail = trail;
             if (off > endOfLists) endOfLists = off;
             return off;
         }
